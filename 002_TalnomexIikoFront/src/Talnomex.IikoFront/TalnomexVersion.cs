@@ -1,0 +1,8 @@
+namespace Talnomex.IikoFront
+{
+    /// <summary>Версия плагина.</summary>
+    internal static class TalnomexVersion
+    {
+        public const string Value = "0.5.0";
+    }
+}
