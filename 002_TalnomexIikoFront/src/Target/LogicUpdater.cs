@@ -195,7 +195,7 @@ namespace Talnomex.IikoFront.Update
             if (manifest == null)
             {
                 return UpdateCheckResult.For(
-                    malformed ? UpdateCheckStatus.ManifestInvalid : UpdateCheckStatus.ServerUnreachable,
+                    malformed ? UpdateCheckStatus.ManifestInvalid : UpdateCheckStatus.NetworkError,
                     null, NewestLocalVersionText(),
                     malformed ? "manifest body is not our JSON" : "manifest unreachable");
             }
