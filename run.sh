@@ -29,7 +29,11 @@ start_backend() {
     --cert "$CERT_DIR/localhost.crt" --key "$CERT_DIR/localhost.key" &
   BACKEND_PID=$!
   trap 'kill $BACKEND_PID 2>/dev/null || true' EXIT
-  for _ in $(seq 60); do curl -s -o /dev/null https://localhost/ && return 0; sleep 0.5; done
+  for _ in $(seq 60); do
+    kill -0 "$BACKEND_PID" 2>/dev/null || break
+    curl -s -o /dev/null https://localhost/ && return 0
+    sleep 0.5
+  done
   echo "the stand-in server did not start" >&2
   exit 1
 }
@@ -42,7 +46,7 @@ case "${1:-}" in
     cp stubs/TalnomexBackend/data.json "$work/data.json"
     mkdir "$work/updates"
     start_backend "$work/data.json" "$work/updates" > "$work/backend.log"
-    TALNOMEX_UPDATES="$work/updates" dotnet test tests/Talnomex.Tests/Talnomex.Tests.csproj --no-build -v q -nologo
+    TALNOMEX_UPDATES="$work/updates" dotnet test tests/Talnomex.Tests/Talnomex.Tests.csproj --no-build
     ;;
   start)
     install

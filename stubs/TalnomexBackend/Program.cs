@@ -111,7 +111,7 @@ app.MapPost("/api/till/accrual", (HttpRequest http, AccrualRequest request) =>
             if (cafe.LoyaltyType == "cashback") guest.CashbackBalance += Math.Round(request.OrderSum * (decimal)cafe.CashbackPercent / 100m, 2);
             else guest.Stamps += Math.Max(1, request.Quantity);
         }
-        app.Logger.LogWarning("accrual {Id} {State}: guest {Code} stamps={Stamps} cashback={Balance}", accrual.Id, accrual.State, guest.Code, guest.Stamps, guest.CashbackBalance);
+        Console.WriteLine($"accrual {accrual.Id} {accrual.State}: guest {guest.Code} stamps={guest.Stamps} cashback={guest.CashbackBalance}");
         return Results.Json(new { ok = true, accrualId = accrual.Id, duplicate = false });
     }
 });
