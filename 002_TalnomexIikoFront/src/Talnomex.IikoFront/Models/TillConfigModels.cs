@@ -59,17 +59,8 @@ namespace Talnomex.IikoFront.Models
     }
 
     [DataContract]
-    internal sealed class TillConfigResponse : IApiResponse
+    internal sealed class TillConfigResponse : ApiResponse
     {
-        [DataMember(Name = "ok")]
-        public bool Ok { get; set; }
-
-        [DataMember(Name = "message")]
-        public string Message { get; set; }
-
-        [DataMember(Name = "errorCode")]
-        public string ErrorCode { get; set; }
-
         [DataMember(Name = "notModified")]
         public bool NotModified { get; set; }
 

@@ -51,17 +51,8 @@ namespace Talnomex.IikoFront.Web
     }
 
     [DataContract]
-    internal sealed class AccrualResponse : IApiResponse
+    internal sealed class AccrualResponse : ApiResponse
     {
-        [DataMember(Name = "ok")]
-        public bool Ok { get; set; }
-
-        [DataMember(Name = "message")]
-        public string Message { get; set; }
-
-        [DataMember(Name = "errorCode")]
-        public string ErrorCode { get; set; }
-
         [DataMember(Name = "accrualId")]
         public string AccrualId { get; set; }
 
@@ -100,17 +91,8 @@ namespace Talnomex.IikoFront.Web
     }
 
     [DataContract]
-    internal sealed class GuestResponse : IApiResponse
+    internal sealed class GuestResponse : ApiResponse
     {
-        [DataMember(Name = "ok")]
-        public bool Ok { get; set; }
-
-        [DataMember(Name = "message")]
-        public string Message { get; set; }
-
-        [DataMember(Name = "errorCode")]
-        public string ErrorCode { get; set; }
-
         [DataMember(Name = "name")]
         public string Name { get; set; }
 
