@@ -34,7 +34,6 @@ namespace Talnomex.IikoFront.Services
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
             http.DefaultRequestHeaders.Add(SecretHeader, local.SharedSecret);
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("Talnomex-iikoFront/" + PluginVersion);
         }
 
         /// <summary>Таймаут каждого запроса; до получения настроек кафе — bootstrapTimeoutSeconds из config.json.</summary>
