@@ -105,7 +105,7 @@ namespace Talnomex.IikoFront
                 return;
             }
 
-            ApiOutcome<GuestResponse> lookup = backend.Guest(GuestRequestFor(RedeemModes.Lookup, identifier, order));
+            ApiOutcome<GuestResponse> lookup = backend.Guest(ForGuestOnOrder(new GuestRequest { Mode = RedeemModes.Lookup }, identifier, order));
             if (!lookup.Succeeded)
             {
                 ReportFailure(vm, "lookup", identifier, lookup);
@@ -120,7 +120,7 @@ namespace Talnomex.IikoFront
             }
             else if (vm.ShowYesNoPopup(Title, state + Environment.NewLine + Environment.NewLine + "Списать награду на этот заказ?"))
             {
-                ApiOutcome<GuestResponse> redeem = backend.Guest(GuestRequestFor(RedeemModes.Redeem, identifier, order));
+                ApiOutcome<GuestResponse> redeem = backend.Guest(ForGuestOnOrder(new GuestRequest { Mode = RedeemModes.Redeem }, identifier, order));
                 if (!redeem.Succeeded)
                 {
                     ReportFailure(vm, "redeem", identifier, redeem);
@@ -158,23 +158,16 @@ namespace Talnomex.IikoFront
             }
 
             string requestId = Guid.NewGuid().ToString();
-            ApiOutcome<AccrualResponse> accrual = backend.Accrue(new AccrualRequest
+            ApiOutcome<AccrualResponse> accrual = backend.Accrue(ForGuestOnOrder(new AccrualRequest
             {
                 RequestId = requestId,
                 State = AccrualStates.Pending,
-                Code = identifier.CodeOrNull,
-                Phone = identifier.PhoneOrNull,
-                Uid = identifier.UidOrNull,
-                CafeId = localConfig.CafeId,
-                OrderId = order.Id.ToString(),
                 OrderNumber = order.Number.ToString(CultureInfo.InvariantCulture),
                 TerminalId = os.GetHostTerminal().Id.ToString(),
-                OrderSum = order.ResultSum,
                 RedeemedOnSameVisit = redeemed,
                 Quantity = quantity,
                 ClientTimestamp = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
-                PluginVersion = TalnomexBackendClient.PluginVersion,
-            });
+            }, identifier, order));
             if (!accrual.Succeeded)
             {
                 ReportFailure(vm, "accrual", identifier, accrual);
@@ -185,19 +178,17 @@ namespace Talnomex.IikoFront
             vm.ShowOkPopup(Title, "Начисление зарегистрировано. Оно завершится, когда чек будет закрыт.");
         }
 
-        private GuestRequest GuestRequestFor(string mode, GuestIdentifier identifier, IOrder order)
+        // Fills the fields every guest call and accrual carries: the guest, the cafe and the order.
+        private T ForGuestOnOrder<T>(T request, GuestIdentifier identifier, IOrder order) where T : GuestOrderRequest
         {
-            return new GuestRequest
-            {
-                Mode = mode,
-                Code = identifier.CodeOrNull,
-                Phone = identifier.PhoneOrNull,
-                Uid = identifier.UidOrNull,
-                CafeId = localConfig.CafeId,
-                OrderId = order.Id.ToString(),
-                OrderSum = order.ResultSum,
-                PluginVersion = TalnomexBackendClient.PluginVersion,
-            };
+            request.Code = identifier.CodeOrNull;
+            request.Phone = identifier.PhoneOrNull;
+            request.Uid = identifier.UidOrNull;
+            request.CafeId = localConfig.CafeId;
+            request.OrderId = order.Id.ToString();
+            request.OrderSum = order.ResultSum;
+            request.PluginVersion = TalnomexBackendClient.PluginVersion;
+            return request;
         }
 
         private static string DescribeGuest(GuestResponse guest, TalnomexRuntimeConfig config)

@@ -3,16 +3,10 @@ using Talnomex.IikoFront.Services;
 
 namespace Talnomex.IikoFront.Web
 {
-    /// <summary>Начисление по чеку: pending при нажатии кассира, затем confirmed или cancelled с тем же requestId.</summary>
+    /// <summary>Гость и заказ, о которых запрос: общие поля запроса о госте и начисления.</summary>
     [DataContract]
-    internal sealed class AccrualRequest
+    internal abstract class GuestOrderRequest
     {
-        [DataMember(Name = "requestId")]
-        public string RequestId { get; set; }
-
-        [DataMember(Name = "state")]
-        public string State { get; set; }
-
         [DataMember(Name = "code")]
         public string Code { get; set; }
 
@@ -28,14 +22,28 @@ namespace Talnomex.IikoFront.Web
         [DataMember(Name = "orderId")]
         public string OrderId { get; set; }
 
+        [DataMember(Name = "orderSum")]
+        public decimal OrderSum { get; set; }
+
+        [DataMember(Name = "pluginVersion")]
+        public string PluginVersion { get; set; }
+    }
+
+    /// <summary>Начисление по чеку: pending при нажатии кассира, затем confirmed или cancelled с тем же requestId.</summary>
+    [DataContract]
+    internal sealed class AccrualRequest : GuestOrderRequest
+    {
+        [DataMember(Name = "requestId")]
+        public string RequestId { get; set; }
+
+        [DataMember(Name = "state")]
+        public string State { get; set; }
+
         [DataMember(Name = "orderNumber")]
         public string OrderNumber { get; set; }
 
         [DataMember(Name = "terminalId")]
         public string TerminalId { get; set; }
-
-        [DataMember(Name = "orderSum")]
-        public decimal OrderSum { get; set; }
 
         [DataMember(Name = "redeemedOnSameVisit")]
         public bool RedeemedOnSameVisit { get; set; }
@@ -45,9 +53,6 @@ namespace Talnomex.IikoFront.Web
 
         [DataMember(Name = "clientTimestamp")]
         public string ClientTimestamp { get; set; }
-
-        [DataMember(Name = "pluginVersion")]
-        public string PluginVersion { get; set; }
     }
 
     [DataContract]
@@ -63,31 +68,10 @@ namespace Talnomex.IikoFront.Web
 
     /// <summary>Запрос о госте: lookup показывает его состояние, redeem списывает награду.</summary>
     [DataContract]
-    internal sealed class GuestRequest
+    internal sealed class GuestRequest : GuestOrderRequest
     {
         [DataMember(Name = "mode")]
         public string Mode { get; set; }
-
-        [DataMember(Name = "code")]
-        public string Code { get; set; }
-
-        [DataMember(Name = "phone")]
-        public string Phone { get; set; }
-
-        [DataMember(Name = "uid")]
-        public string Uid { get; set; }
-
-        [DataMember(Name = "cafeId")]
-        public string CafeId { get; set; }
-
-        [DataMember(Name = "orderId")]
-        public string OrderId { get; set; }
-
-        [DataMember(Name = "orderSum")]
-        public decimal OrderSum { get; set; }
-
-        [DataMember(Name = "pluginVersion")]
-        public string PluginVersion { get; set; }
     }
 
     [DataContract]
