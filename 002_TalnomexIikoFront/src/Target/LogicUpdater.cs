@@ -284,7 +284,7 @@ namespace Talnomex.IikoFront.Update
 
                 PluginContext.Log.Info(
                     string.Format("Talnomex.Updater: v{0} staged. It will be applied at the next iikoFront start; ", serverVersion) +
-                    "until then the till keeps running v" + (loader.LoadedVersion?.ToString() ?? "none") + ".");
+                    "until then the till keeps running v" + (RunningVersion?.ToString() ?? "none") + ".");
                 return UpdateCheckResult.For(UpdateCheckStatus.Downloaded, serverVersion.ToString(), serverVersion.ToString());
             }
             finally
