@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Talnomex.IikoFront.Configuration;
 using Talnomex.IikoFront.Models;
@@ -31,6 +32,16 @@ namespace Talnomex.Tests
                 till.Press("Talnomex (не настроен)");
                 Assert.Contains("- baseUrl должен быть абсолютным https-адресом.", till.Log);
                 Assert.Contains("- sharedSecret не заполнен.", till.Log);
+            }
+
+            // Core.dll straight in logic/, started with no plug-in folder: config.json is found beside logic/.
+            using (var till = new Till())
+            {
+                foreach (string file in Directory.GetFiles(Path.Combine(Till.BuiltPlugin, "logic", "0.5.0")))
+                    File.Copy(file, Path.Combine(till.Folder, "logic", Path.GetFileName(file)));
+                Assembly core = Assembly.LoadFile(Path.Combine(till.Folder, "logic", "Talnomex.IikoFront.Core.dll"));
+                using ((IDisposable)Activator.CreateInstance(core.GetType("Talnomex.IikoFront.TalnomexCore", true), (string)null))
+                    Assert.Equal(new[] { "Talnomex" }, till.Captions);
             }
         }
 

@@ -151,15 +151,19 @@ namespace Talnomex.IikoFront.Update
         /// </summary>
         public void CleanupAfterStartup()
         {
+            // Staging is cleared under the update lock: a busy lock means another instance is downloading into it.
+            bool busy;
+            var update = TryTakeUpdateLock(out busy);
             try
             {
-                if (Directory.Exists(StagingRootPath))
+                if (!busy && Directory.Exists(StagingRootPath))
                     Directory.Delete(StagingRootPath, true);
             }
             catch (Exception ex)
             {
                 PluginContext.Log.Warn("Talnomex.Updater: could not clear the staging folder. " + ex.Message);
             }
+            finally { ReleaseUpdateLock(update); }
 
             try
             {

@@ -125,8 +125,8 @@ namespace Talnomex.IikoFront.Update
 
             if (!finished)
             {
-                ObserveInBackground(task);
                 Remember("проверка идёт в фоне");
+                ObserveInBackground(task);
                 TryShowOk(
                     vm,
                     "Проверка запущена, загрузка продолжается в фоне." + Environment.NewLine + Environment.NewLine +
@@ -164,13 +164,20 @@ namespace Talnomex.IikoFront.Update
             ShowOutcome(vm, result);
         }
 
-        private static void ObserveInBackground(Task<UpdateCheckResult> task)
+        private void ObserveInBackground(Task<UpdateCheckResult> task)
         {
             try
             {
                 task.ContinueWith(
                     t => { var ignored = t.Exception; },
                     TaskContinuationOptions.OnlyOnFaulted);
+                task.ContinueWith(
+                    t =>
+                    {
+                        InvalidateStaged();
+                        Remember(ShortSummary(t.Result));
+                    },
+                    TaskContinuationOptions.OnlyOnRanToCompletion);
             }
             catch (Exception ex)
             {

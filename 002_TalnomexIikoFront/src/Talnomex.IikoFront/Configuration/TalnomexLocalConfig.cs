@@ -39,6 +39,11 @@ namespace Talnomex.IikoFront.Configuration
             string assemblyPath = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
             string assemblyDirectory = Path.GetDirectoryName(assemblyPath);
             string parent = Path.GetDirectoryName(assemblyDirectory);
+            if (string.Equals(Path.GetFileName(assemblyDirectory), "logic", StringComparison.OrdinalIgnoreCase))
+            {
+                return parent;
+            }
+
             if (parent != null && string.Equals(Path.GetFileName(parent), "logic", StringComparison.OrdinalIgnoreCase))
             {
                 return Path.GetDirectoryName(parent);
