@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Talnomex.Tests
 {
-    // Jobs C1, C2 and C5 of the core (002_TalnomexIikoFront) and the rules they rest on.
+    // Jobs C1, C2 and C5 of the core (Talnomex.IikoFront.Core) and the rules they rest on.
     public sealed class CoreTests
     {
         [Fact]

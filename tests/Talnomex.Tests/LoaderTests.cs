@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Talnomex.Tests
 {
-    // Jobs L1–L4 of the loader plug-in (001_IikoFront) and the branches they rest on.
+    // Jobs L1–L4 of the loader plug-in (Talnomex.IikoFront.Loader) and the branches they rest on.
     public sealed class LoaderTests
     {
         [Fact]
