@@ -16,7 +16,7 @@ namespace Talnomex.IikoFront
 
         public TalnomexCore(string pluginDirectory)
         {
-            PluginContext.Log.Info("Talnomex: core v0.5.0 initializing "
+            PluginContext.Log.Info("Talnomex: core v" + TalnomexVersion.Value + " initializing "
                 + string.Format("(assembly {0}, root={1}).", typeof(TalnomexCore).Assembly.GetName().Version, pluginDirectory));
 
             if (!string.IsNullOrWhiteSpace(pluginDirectory))

@@ -21,7 +21,7 @@ namespace Talnomex.IikoFront.Update
         public TalnomexUpdatePanel(string pluginDirectory)
         {
             loader = new LogicLoader(pluginDirectory);
-            Version.TryParse("0.5.0", out runningVersion);
+            Version.TryParse(TalnomexVersion.Value, out runningVersion);
             updater = new LogicUpdater(loader, runningVersion);
         }
 
@@ -187,7 +187,7 @@ namespace Talnomex.IikoFront.Update
 
         private void ShowOutcome(IViewManager vm, UpdateCheckResult result)
         {
-            var local = "0.5.0";
+            var local = TalnomexVersion.Value;
             var server = result.ServerVersion;
             var newestLocal = result.NewestLocalVersion;
 
