@@ -125,13 +125,13 @@ namespace Talnomex.IikoFront.Services
         private void OnOrderClosed(IOrder order)
         {
             if (!ShouldReact(order)) return;
-            Send(order, "confirmed", order.ResultSum);
+            Send(order, AccrualStates.Confirmed, order.ResultSum);
         }
 
         private void OnOrderCancelled(IOrder order)
         {
             if (!ShouldReact(order)) return;
-            Send(order, "cancelled", order.ResultSum);
+            Send(order, AccrualStates.Cancelled, order.ResultSum);
         }
 
         /// <summary>True for an order with a pending accrual, at most once (settled set); lifecycle events on other orders are a cheap early out.</summary>
@@ -171,10 +171,10 @@ namespace Talnomex.IikoFront.Services
             {
                 PluginContext.Log.Info(
                     "Talnomex: accrual " + state + " for order " + order.Id + ". requestId=" + entry.RequestId +
-                    " accrualId=" + (outcome.Response == null ? null : outcome.Response.AccrualId) +
+                    " accrualId=" + outcome.Response?.AccrualId +
                     " duplicate=" + outcome.Response?.Duplicate);
-                PendingAccrual removed1;
-                pending.TryRemove(order.Id, out removed1);
+                PendingAccrual removed;
+                pending.TryRemove(order.Id, out removed);
             }
             else if (outcome.IsTransportError)
             {
@@ -186,9 +186,9 @@ namespace Talnomex.IikoFront.Services
             {
                 PluginContext.Log.Warn(
                     "Talnomex: backend rejected '" + state + "' accrual for order " + order.Id + ". " +
-                    "requestId=" + entry.RequestId + " errorCode=" + (outcome.Response == null ? null : outcome.Response.ErrorCode));
-                PendingAccrual removed2;
-                pending.TryRemove(order.Id, out removed2);
+                    "requestId=" + entry.RequestId + " errorCode=" + outcome.Response?.ErrorCode);
+                PendingAccrual removed;
+                pending.TryRemove(order.Id, out removed);
             }
         }
 
