@@ -134,12 +134,12 @@ namespace Talnomex.IikoFront.Update
             try
             {
                 var root = LogicRootPath;
-                if (!System.IO.Directory.Exists(root))
+                if (!Directory.Exists(root))
                 {
                     return folders;
                 }
 
-                foreach (var directory in System.IO.Directory.GetDirectories(root))
+                foreach (var directory in Directory.GetDirectories(root))
                 {
                     Version version;
                     if (Version.TryParse(Path.GetFileName(directory), out version)
@@ -167,8 +167,7 @@ namespace Talnomex.IikoFront.Update
         /// </summary>
         public IDisposable LoadNewestLogic()
         {
-            var folders = ListVersionFolders();
-            foreach (var folder in folders)
+            foreach (var folder in ListVersionFolders())
             {
                 try
                 {
