@@ -8,7 +8,6 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using Talnomex.IikoFront.Web;
 using Resto.Front.Api;
 
 namespace Talnomex.IikoFront.Update
@@ -42,8 +41,6 @@ namespace Talnomex.IikoFront.Update
 
         // Staging folder inside logic\, where downloads are unpacked before being moved into place.
         private const string StagingFolderName = "staging";
-
-        private const string LogicAssemblyFileName = "Talnomex.IikoFront.Core.dll";
 
         private const int ManifestTimeoutSeconds = 10;
         private const int DownloadTimeoutSeconds = 120;
@@ -226,7 +223,7 @@ namespace Talnomex.IikoFront.Update
             if (Directory.Exists(targetDir))
             {
                 return UpdateCheckResult.For(UpdateCheckStatus.DownloadFailed, serverVersion.ToString(), newestLocalText,
-                    targetDir + " exists but holds no " + LogicAssemblyFileName);
+                    targetDir + " exists but holds no " + LogicLoader.CoreAssemblyFileName);
             }
 
             Uri zipUri;
@@ -264,12 +261,12 @@ namespace Talnomex.IikoFront.Update
                 }
 
                 ExtractZipSafely(zipPath, extractDir);
-                if (!File.Exists(Path.Combine(extractDir, LogicAssemblyFileName)))
+                if (!File.Exists(Path.Combine(extractDir, LogicLoader.CoreAssemblyFileName)))
                 {
                     PluginContext.Log.Error(string.Format("Talnomex.Updater: v{0} zip does not contain {1}. Update discarded.",
-                        serverVersion, LogicAssemblyFileName));
+                        serverVersion, LogicLoader.CoreAssemblyFileName));
                     return UpdateCheckResult.For(UpdateCheckStatus.DownloadFailed, serverVersion.ToString(), newestLocalText,
-                        "zip does not contain " + LogicAssemblyFileName);
+                        "zip does not contain " + LogicLoader.CoreAssemblyFileName);
                 }
 
                 try
@@ -429,7 +426,7 @@ namespace Talnomex.IikoFront.Update
                 byte[] bytes = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
                 if (bytes.Length > MaxZipBytes)
                 {
-                    throw new InvalidOperationException(string.Format("update zip is {0} bytes, cap is {1}", (long)bytes.Length, MaxZipBytes));
+                    throw new InvalidOperationException(string.Format("update zip is {0} bytes, cap is {1}", bytes.Length, MaxZipBytes));
                 }
                 File.WriteAllBytes(path, bytes);
             }
