@@ -9,11 +9,11 @@ using Xunit;
 
 namespace Talnomex.Tests
 {
-    // Jobs C3 (the cashier's button) and C4 (settlement), and the branches they rest on.
+    // The cashier's button and the settlement of its accruals, and the branches they rest on.
     public sealed class ButtonTests
     {
         [Fact]
-        public void C3_C4_StampsGuestRedeemsAFreeDrink_AndClosingTheOrderConfirmsTheAccrual()
+        public void StampsGuestRedeemsAFreeDrink_AndClosingTheOrderConfirmsTheAccrual()
         {
             using (var till = new Till("0.5.0"))
             {
@@ -33,7 +33,7 @@ namespace Talnomex.Tests
         }
 
         [Fact]
-        public void C3_C4_CashbackGuestRedeemsFromTheBalance_ADeletedOrderCancelsAndAClosedOneAccrues()
+        public void CashbackGuestRedeemsFromTheBalance_ADeletedOrderCancelsAndAClosedOneAccrues()
         {
             using (var till = new Till("0.5.0"))
             {

@@ -10,11 +10,11 @@ using Xunit;
 
 namespace Talnomex.Tests
 {
-    // Jobs C1, C2 and C5 of the core (Talnomex.IikoFront.Core) and the rules they rest on.
+    // The core's (Talnomex.IikoFront.Core) start, runtime config and updates view, and the rules they rest on.
     public sealed class CoreTests
     {
         [Fact]
-        public void C1_AMissingOrWrongConfigJson_GivesTheNotConfiguredButtonNamingTheProblems()
+        public void AMissingOrWrongConfigJson_GivesTheNotConfiguredButtonNamingTheProblems()
         {
             using (var till = new Till("0.5.0"))
             {
@@ -46,7 +46,7 @@ namespace Talnomex.Tests
         }
 
         [Fact]
-        public void C2_RuntimeConfigIsFetchedAndCached_NotModifiedWhenUnchanged_AndReadFromTheCacheOffline()
+        public void RuntimeConfigIsFetchedAndCached_NotModifiedWhenUnchanged_AndReadFromTheCacheOffline()
         {
             using (var till = new Till("0.5.0"))
             {
@@ -74,7 +74,7 @@ namespace Talnomex.Tests
         }
 
         [Fact]
-        public void C5_UpdatesViewShowsTheVersionsAndTheOutcomeOfAManualCheck()
+        public void UpdatesViewShowsTheVersionsAndTheOutcomeOfAManualCheck()
         {
             using (var till = new Till("0.5.0"))
             {

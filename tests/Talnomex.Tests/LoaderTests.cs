@@ -6,11 +6,11 @@ using Xunit;
 
 namespace Talnomex.Tests
 {
-    // Jobs L1–L4 of the loader plug-in (Talnomex.IikoFront.Loader) and the branches they rest on.
+    // The loader plug-in's (Talnomex.IikoFront.Loader) start, fallback button, updates and stop, and the branches they rest on.
     public sealed class LoaderTests
     {
         [Fact]
-        public void L1_StartLoadsTheNewestLogicThatLoads_FallingBackPastABrokenOne()
+        public void StartLoadsTheNewestLogicThatLoads_FallingBackPastABrokenOne()
         {
             using (var till = new Till("0.5.0"))
             {
@@ -27,7 +27,7 @@ namespace Talnomex.Tests
         }
 
         [Fact]
-        public void L2_NoUsableLogic_GivesTheUnavailableButtonThatExplains()
+        public void NoUsableLogic_GivesTheUnavailableButtonThatExplains()
         {
             using (var till = new Till())
             {
@@ -52,7 +52,7 @@ namespace Talnomex.Tests
         }
 
         [Fact]
-        public void L3_UpdaterStagesAPublishedNewerVersion_OnlyWithItsHashAndCoreDll()
+        public void UpdaterStagesAPublishedNewerVersion_OnlyWithItsHashAndCoreDll()
         {
             using (var till = new Till("0.5.0"))
             {
@@ -79,7 +79,7 @@ namespace Talnomex.Tests
         }
 
         [Fact]
-        public void L3_RestartOnAStagedVersion_KeepsOneOlderVersionAndClearsStaging()
+        public void RestartOnAStagedVersion_KeepsOneOlderVersionAndClearsStaging()
         {
             using (var till = new Till("0.4.0", "0.4.5", "0.5.0", "0.5.1"))
             {
@@ -93,7 +93,7 @@ namespace Talnomex.Tests
         }
 
         [Fact]
-        public void L4_DisposeTearsDownTheCoreTheFallbackButtonAndTheUpdater()
+        public void DisposeTearsDownTheCoreTheFallbackButtonAndTheUpdater()
         {
             using (var till = new Till("0.5.0"))
             {
